@@ -94,7 +94,7 @@ namespace MeldeVex {
             } catch { return false; }
         }
 
-        static void StartInstalled(string arg) {
+        public static void StartInstalled(string arg) {
             ProcessStartInfo psi = new ProcessStartInfo(InstalledExe, Quote(arg));
             psi.UseShellExecute = false;
             psi.WorkingDirectory = InstallDir;
