@@ -80,6 +80,8 @@ public class InstallTests {
     [Fact]
     public void NoUpdateWhenNotNewerOrFromAnUntrustedHost() {
         string exe = Path.Combine(T.Bin, "MeldeVex.exe");
+        Directory.CreateDirectory(Program.InstallDir);
+        File.WriteAllText(Path.Combine(Program.InstallDir, "domains.txt"), "localhost");
         using (Site same = new Site(0, exe, "1.6.0"))
         using (Site newer = new Site(0, exe, "9.9.9")) {
             Check(same.Url, same);

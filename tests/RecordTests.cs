@@ -178,6 +178,7 @@ public class RecordTests {
             Assert.True(Shows(core, rid, "uploaded"));
             Dictionary<string, object> it = Item(core, rid);
             Assert.Equal(100, it["pct"]);
+            Assert.Contains("POST /rec/done 200", site.Log);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(site.Dir, "data", (string)it["video_id"])));
         }
     }

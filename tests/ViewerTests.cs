@@ -135,6 +135,7 @@ public class ViewerTests {
         using (MainForm f = T.Open("", out CoreWebView2 core)) {
             core.Navigate(Page + "/student/books");
             core.PostWebMessage("{\"t\":\"exam-begin\"}");
+            Assert.False(f.TopMost);
             core.NavigateToString("<p>exam</p>");
             core.PostWebMessage("{\"t\":\"exam-begin\"}");
             Assert.False(f.TopMost);
