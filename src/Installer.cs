@@ -31,8 +31,6 @@ namespace MeldeVex {
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey)) {
                 k.SetValue("DisplayName", Prefs.DisplayName);
                 k.SetValue("DisplayVersion", AppInfo.Version);
-                k.SetValue("DisplayIcon", exe);
-                k.SetValue("InstallLocation", Program.InstallDir);
                 k.SetValue("UninstallString", "\"" + exe + "\" --uninstall");
             }
         }
