@@ -16,8 +16,8 @@ namespace MeldeVex {
         public static void Attach(CoreWebView2 core, MainForm form) {
             core.WebMessageReceived += (o, a) => {
                 Uri src;
-                if (!Uri.TryCreate(a.Source, UriKind.Absolute, out src) || !HostRules.Allowed(src)
-                    || !src.AbsolutePath.StartsWith("/student/exams/", StringComparison.OrdinalIgnoreCase)) return;
+                if (!Uri.TryCreate(a.Source, UriKind.Absolute, out src)
+                    || !src.AbsolutePath.StartsWith("/student/exams/", StringComparison.OrdinalIgnoreCase) || !HostRules.Allowed(src)) return;
                 string cmd;
                 try { cmd = RecordStore.Str(RecordStore.Json().Deserialize<Dictionary<string, object>>(a.TryGetWebMessageAsString()), "t"); }
                 catch { return; }
