@@ -79,6 +79,7 @@ namespace MeldeVex {
                         Uri url;
                         if (!Version.TryParse(RecordStore.Str(m, "version"), out v) || v <= new Version(AppInfo.Version)) return;
                         if (!Uri.TryCreate(RecordStore.Str(m, "url"), UriKind.Absolute, out url) || !HostRules.Allowed(url)) return;
+                        if (url.Scheme != Uri.UriSchemeHttps && !url.IsLoopback) return; // plain HTTP only from this machine
                         string part = NewExe + ".part"; // a broken download is never applied
                         c.DownloadFile(url, part);
                         File.Delete(NewExe);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -81,11 +82,12 @@ public class InstallTests {
     public void NoUpdateWhenNotNewerOrFromAnUntrustedHost() {
         string exe = Path.Combine(T.Bin, "MeldeVex.exe");
         Directory.CreateDirectory(Program.InstallDir);
-        File.WriteAllText(Path.Combine(Program.InstallDir, "domains.txt"), "localhost");
+        File.WriteAllText(Path.Combine(Program.InstallDir, "domains.txt"), "localhost\n" + Dns.GetHostName());
         using (Site same = new Site(0, exe, "1.6.0"))
         using (Site newer = new Site(0, exe, "9.9.9")) {
             Check(same.Url, same);
             Check(newer.Url.Replace("localhost", "127.0.0.1"), newer); // answers with a download on 127.0.0.1
+            Check(newer.Url.Replace("localhost", Dns.GetHostName()), newer); // a trusted host, but plain HTTP over the network
             Assert.DoesNotContain("/player/download", same.Log + newer.Log);
         }
         Assert.False(File.Exists(Path.Combine(Program.InstallDir, "MeldeVex.new.exe")));

@@ -1,6 +1,6 @@
 // STAND-IN for the QUAMERA website (a server that can't be had here): serves on
-// localhost what MeldeVex calls, keeps what it receives under ./data and prints a
-// line a request.   site.exe PORT [UPDATE-FILE VERSION]
+// localhost and this machine's name what MeldeVex calls, keeps what it receives
+// under ./data and prints a line a request.   site.exe PORT [UPDATE-FILE VERSION]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +16,7 @@ static class Site {
         HttpListener http = new HttpListener();
         http.Prefixes.Add("http://localhost:" + args[0] + "/");
         http.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
+        http.Prefixes.Add("http://" + Dns.GetHostName() + ":" + args[0] + "/");
         http.Start();
         Directory.CreateDirectory("data");
         Console.WriteLine("listening on " + args[0]);
