@@ -16,7 +16,8 @@ static class Site {
         HttpListener http = new HttpListener();
         http.Prefixes.Add("http://localhost:" + args[0] + "/");
         http.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
-        http.Prefixes.Add("http://" + Dns.GetHostName() + ":" + args[0] + "/");
+        try { Dns.GetHostAddresses(Dns.GetHostName()); http.Prefixes.Add("http://" + Dns.GetHostName() + ":" + args[0] + "/"); }
+        catch (Exception) { } // only where the name resolves; else the listener would take every address
         http.Start();
         Directory.CreateDirectory("data");
         Console.WriteLine("listening on " + args[0]);
