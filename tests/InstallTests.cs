@@ -87,7 +87,7 @@ public class InstallTests {
         using (Site newer = new Site(0, exe, "9.9.9")) {
             Check(same.Url, same);
             Check(newer.Url.Replace("localhost", "127.0.0.1"), newer); // answers with a download on 127.0.0.1
-            Check(newer.Url.Replace("localhost", Dns.GetHostName()), newer); // a trusted host, but plain HTTP over the network
+            Check(newer.Url.Replace("localhost", Dns.GetHostName()), newer); // a trusted host, but plain HTTP to a name that is no loopback address
             Assert.DoesNotContain("/player/download", same.Log + newer.Log);
         }
         Assert.False(File.Exists(Path.Combine(Program.InstallDir, "MeldeVex.new.exe")));
