@@ -8,7 +8,7 @@ using System.Threading;
 namespace MeldeVex {
     /// <summary>Built-in facts about the player.</summary>
     static class AppInfo {
-        public const string Version = "1.6.0"; // as in the user agent
+        public const string Version = "1.6.0"; // also sent in the user agent
         // The QUAMERA learning website's own hosts; their subdomains count too.
         public static readonly string[] AllowedDomains = { "quamera.com" };
     }

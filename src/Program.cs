@@ -93,7 +93,7 @@ namespace MeldeVex {
 
         static void SendToRunning(string arg) {
             try {
-                Native.AllowSetForegroundWindow(-1);
+                Native.AllowSetForegroundWindow(Native.ASFW_ANY);
                 using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out)) {
                     pipe.Connect(4000);
                     byte[] data = Encoding.UTF8.GetBytes(arg ?? "");

@@ -289,7 +289,7 @@ namespace MeldeVex
             s.IsPasswordAutosaveEnabled = false;
             s.IsGeneralAutofillEnabled = false;
             s.AreDefaultScriptDialogsEnabled = true;
-            s.UserAgent = s.UserAgent + " MeldeVex/1.6.0";
+            s.UserAgent = s.UserAgent + " MeldeVex/" + AppInfo.Version;
 
             core.NavigationStarting += OnNavigationStarting;
             ExamBridge.Attach(core, this);
