@@ -111,8 +111,7 @@ namespace MeldeVex {
                         using (NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1)) {
                             pipe.WaitForConnection();
                             using (StreamReader r = new StreamReader(pipe, Encoding.UTF8)) payload = r.ReadToEnd();
-                            string arg = payload;
-                            form.BeginInvoke((MethodInvoker)delegate () { form.OpenArg(arg); });
+                            form.BeginInvoke((MethodInvoker)delegate () { form.OpenArg(payload); });
                         }
                     } catch {
                         Thread.Sleep(500);
@@ -129,8 +128,7 @@ namespace MeldeVex {
             if (name == "Microsoft.Web.WebView2.Core") resource = "wv2core.dll";
             else if (name == "Microsoft.Web.WebView2.WinForms") resource = "wv2winforms.dll";
             if (resource == null) return null;
-            string dir = InstallDir;
-            string path = Path.Combine(dir, name + ".dll");
+            string path = Path.Combine(InstallDir, name + ".dll");
             if (File.Exists(path)) return Assembly.LoadFrom(path);
             byte[] bytes = Installer.ReadResource(resource);
             return bytes != null ? Assembly.Load(bytes) : null;

@@ -99,7 +99,8 @@ namespace MeldeVex {
             meta["created"] = DateTime.Now.ToString("dd MMM yyyy, hh:mm tt");
             meta["site"] = page.Host;
             RecordWriter w = new RecordWriter(path, meta);
-            new RecordState().Save(path); lock (Gate) {
+            new RecordState().Save(path);
+            lock (Gate) {
                 RecordWriter old;
                 if (writing.TryGetValue(rid, out old)) { try { old.Dispose(); } catch { } MarkRecorded(old.FilePath); }
                 writing[rid] = w; paths[rid] = path;
@@ -192,7 +193,7 @@ namespace MeldeVex {
                 string ra = null;
                 try { if (a.Request.Headers.Contains("Range")) ra = a.Request.Headers.GetHeader("Range"); } catch { }
                 if (!string.IsNullOrEmpty(ra)) {
-                    System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(ra, @"bytes=(\d*)-(\d*)");
+                    Match m = Regex.Match(ra, @"bytes=(\d*)-(\d*)");
                     if (m.Success) {
                         partial = true;
                         if (m.Groups[1].Value.Length > 0) start = long.Parse(m.Groups[1].Value);
